@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -344,8 +345,10 @@ namespace Stingray.Excel
             bool isString = false;
             double d;
             // Parsing uses the current culture, so "1,5" parses as a number under a comma-decimal
-            // culture and is written into the file as-is.
+            // culture; a number is written in invariant form, so the file holds 1.5.
             isString = !double.TryParse(value, out d);
+            if (!isString)
+                value = d.ToString("R", CultureInfo.InvariantCulture);
 
             var columnName = ColumnNameFromIndex(nCol);
             // Grid rows and columns are 1-based, the same as the sheet; for example row 3, column
@@ -465,7 +468,7 @@ namespace Stingray.Excel
         // Add a cell with the specified address to a row.
         private Cell CreateCell(Row row, String address)
         {
-            // Inserts in front of the first cell that compares greater, so that references stay in
+            // Inserts in front of the first cell of a greater column, so that references stay in
             // order.
             Cell cellResult;
             Cell refCell = null;
@@ -477,10 +480,7 @@ namespace Stingray.Excel
             var cells = row.Elements<Cell>();
             foreach (Cell cell in cells)
             {
-                // A plain string comparison puts "AA1" before "B1", so the position is only right
-                // while all cells in the row have column names of the same length.
-                int res = String.Compare(cell.CellReference.Value, address, true);
-                if (res > 0)
+                if (ExcelColumnNameToNumber(ColName(cell.CellReference.Value)) > ExcelColumnNameToNumber(ColName(address)))
                 {
                     refCell = cell;
                     break;

@@ -130,6 +130,9 @@ namespace Stingray.Excel
                     }
                     else
                     {
+                        // A sheet the workbook lacks leaves the file open; closing it lets the
+                        // next load open the file itself and not a copy.
+                        excelFile.currentSpreadSheet?.Close();
                         Warning(excelFile.failedFileName, WarningReason.OpenFailed);
                         return null;
                     }
@@ -209,8 +212,8 @@ namespace Stingray.Excel
                 {
                     // save as to a new file
                     sheet = excelFile.SaveAs(currentFileName, newFileName, sheetName);
-                    // The new name is set as current even if SaveAs then fails.
-                    currentFileName = newFileName;
+                    if (sheet != null)
+                        currentFileName = newFileName;
                 }
                 else
                 {
