@@ -73,7 +73,7 @@ namespace Stingray.Excel
             {
                 // The filter does not stop a typed name with another extension, so such names are
                 // rejected here.
-                if (dlg.FileName.Contains(".xlsx"))
+                if (dlg.FileName.EndsWith(".xlsx"))
                 {
                     fileName = dlg.FileName;
                 }
@@ -82,6 +82,7 @@ namespace Stingray.Excel
                     MessageBox.Show("Invalid File Format.");
                 }
             }
+            dlg.Dispose();
             return fileName;
         }
 
@@ -234,6 +235,9 @@ namespace Stingray.Excel
                 }
                 else
                 {
+                    // A sheet the workbook lacks leaves the file open; closing it lets the next
+                    // save or load reach the file.
+                    excelFile.currentSpreadSheet?.Close();
                     Warning(excelFile.failedFileName, WarningReason.SaveFailed);
                     return null;
                 }

@@ -179,14 +179,18 @@ namespace GridExcel.Tests
         }
 
         [Fact]
-        public void SaveAsToASheetTheWorkbookLacksWarnsSaveFailed()
+        public void SaveToASheetTheWorkbookLacksWarnsSaveFailed()
         {
             var grid = new TestGrid();
             grid.Load(book);
             grid.Edit(1, 1, "x");
 
             Assert.Null(grid.SaveGridToExcelFile(Path.Combine(dir, "other.xlsx"), "Nope"));
-            Assert.Equal(new[] { "SaveFailed other.xlsx" }, grid.Warnings);
+            Assert.Null(grid.SaveGridToExcelFile(book, "Nope"));
+            // Saving to the right sheet next writes the file itself, not a copy.
+            Assert.Equal(book, grid.SaveGridToExcelFile(book, "Data"));
+            Assert.Contains("A1:s:2", RawCells(book));
+            Assert.Equal(new[] { "SaveFailed other.xlsx", "SaveFailed book.xlsx" }, grid.Warnings);
         }
 
         [Fact]
