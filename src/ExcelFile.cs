@@ -353,8 +353,7 @@ namespace Stingray.Excel
             var columnName = ColumnNameFromIndex(nCol);
             // Grid rows and columns are 1-based, the same as the sheet; for example row 3, column
             // 28 gives "AB3".
-            uint nDestIdRow = nRow;
-            var cellRef = columnName + nDestIdRow.ToString();
+            var cellRef = columnName + nRow.ToString();
             UpdateValue(sheet, cellRef, value, isString);
         }
 
