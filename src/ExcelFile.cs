@@ -73,9 +73,9 @@ namespace Stingray.Excel
             string fileWithoutExt = fileName.Replace(".xlsx", "");
             // The loop stops before ct reaches 10, so at most nine names are tried.
             int ct = 1;
-            bool flag = false;
+            bool copyOpened = false;
 
-            while (flag == false && ct < 10)
+            while (copyOpened == false && ct < 10)
             {
                 string newFile = $"{fileWithoutExt} Copy {ct}.xlsx";
 
@@ -94,7 +94,7 @@ namespace Stingray.Excel
                     // Callers test renamedFileName to learn that the data came from a copy and not
                     // the chosen file.
                     renamedFileName = newFile;
-                    flag = true;
+                    copyOpened = true;
                 }
                 catch (IOException)
                 {
@@ -104,7 +104,7 @@ namespace Stingray.Excel
             }
 
             // All nine attempts failed; failedFileName holds the original name for the warning.
-            if (flag == false)
+            if (copyOpened == false)
             {
                 failedFileName = fileName;
                 return null;
@@ -178,9 +178,9 @@ namespace Stingray.Excel
                 // Save a new copy of the file
                 string fileWithoutExt = fileName.Replace(".xlsx", "");
                 int ct = 1;
-                bool flag = false;
+                bool copyOpened = false;
 
-                while (flag == false && ct < 10)
+                while (copyOpened == false && ct < 10)
                 {
                     string newFile = $"{fileWithoutExt} Copy {ct}.xlsx";
 
@@ -199,7 +199,7 @@ namespace Stingray.Excel
                         currentSpreadSheet = SpreadsheetDocument.Open(newFile, true);
 
                         renamedFileName = newFile;
-                        flag = true;
+                        copyOpened = true;
                     }
                     catch (IOException)
                     {
@@ -208,7 +208,7 @@ namespace Stingray.Excel
                     }
                 }
 
-                if (flag == false)
+                if (copyOpened == false)
                 {
                     failedFileName = fileName;
                     return null;
